@@ -9,7 +9,6 @@ using System.Windows;
 using Microsoft.Win32;
 using Ra3.IxtaTo.Client.Models;
 using Ra3.Tools;
-using HandyControl;
 using HandyControl.Data;
 using NLog;
 using NotifyIcon = HandyControl.Controls.NotifyIcon;
@@ -51,10 +50,6 @@ public partial class App : Application
     public static SettingJson ProgramSettings = SettingJson.ReadSettings(ProgramSettingsPath) ?? new();
     public static readonly Updater Updater = new(UpdateCheckUrl, UpdateCheckUrlBackup, LogFolderPath, TempFolderPath, LiveContentPath, "launcher", "RA3IxtaTo_Setup_{0}.exe", AppContext.BaseDirectory, ProgramVersion);
 
-    /// <summary>
-    /// These paths resolve against the current working directory, while the Updater receives
-    /// AppContext.BaseDirectory. The two only match when the process starts in its own folder.
-    /// </summary>
     public static string LogFolderPath => Path.GetFullPath("logs");
     public static string TempFolderPath => Path.GetFullPath("temp");
     public static string WebViewDataFolderPath => Path.GetFullPath("data");

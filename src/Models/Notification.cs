@@ -1,6 +1,7 @@
 using HandyControl.Controls;
 using HandyControl.Data;
 using PInvoke;
+using System;
 using System.Media;
 using System.Security.AccessControl;
 using System.Security.Principal;

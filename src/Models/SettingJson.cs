@@ -1,5 +1,4 @@
 using HandyControl.Data;
-using HandyControl.Themes;
 using System.IO;
 using System.Text.Json;
 

@@ -463,9 +463,9 @@ public partial class App : Application
         // Check update first
         var result = await Updater.CheckUpdateKindAsync();
         await HostObject.EnableProgreessBarAndSet(0.5f);
-        // Only a pending launcher update stops the repair. No update and a live-content-only
-        // update both go on to rewrite the live content.
-        if (result == Updater.UpdateKind.LauncherUpdate)
+        // Pending new live content stops the repair and is left to 'Check Update'. No update and
+        // a launcher update both go on to rewrite the live content.
+        if (result == Updater.UpdateKind.LiveContentUpdateOnly)
         {
             await MessageBox(UseChinese ? $"检测到新的游戏数据 {Updater.VersionData?.LiveContentVersion ?? "缺失信息"}，请点击立即检查更新来更新！" : $"Detected new live content {Updater.VersionData?.LiveContentVersion ?? "Missing info"}, please click 'Check Update' to update!", null, MessageBoxButton.OK, MessageBoxImage.Information);
             return;

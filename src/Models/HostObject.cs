@@ -87,14 +87,11 @@ namespace Ra3.IxtaTo.Client.Models
 
             if (string.IsNullOrWhiteSpace(App.RA3Instance.GamePath) || !App.RA3Instance.IsRA3PathValid())
             {
-                // The registry repair runs only when OK is pressed and the UI is Chinese.
-                // Otherwise the method just shows the message and returns.
                 if (MessageBox.Show(
                     EntryPoint.UseChinese ? "找不到红警3！您需要修复游戏的注册表：\n\n【点击“确定”并选择您安装的红警3的游戏程序 “RA3.exe” 】\n\n如仍未修复成功，请访问官网寻求帮助。" : "Cannot find RA3! Please select your RA3.exe in the next page.", 
                     EntryPoint.UseChinese ? "注册表修复" : "Fix Registry", 
                     MessageBoxButton.OK, 
-                    MessageBoxImage.Warning) == MessageBoxResult.OK
-                    && EntryPoint.UseChinese)
+                    MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
 
                     if (BrowseGamePath() is string fixedRa3_1_12Path)

@@ -73,6 +73,7 @@ namespace Ra3.IxtaTo.Client.Models
 
                     // Blocks until the client has read everything written.
                     server.WaitForPipeDrain();
+                    server.Dispose();
 
                     setting_bytes = null;
                 }

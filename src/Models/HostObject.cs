@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using Ra3.IxtaTo.Client.Properties;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -49,7 +50,7 @@ namespace Ra3.IxtaTo.Client.Models
                 {
                     try
                     {
-                        await MainWindow.WebViewInstance.ExecuteScriptAsync($"window.updateProgress.setUpdating(true);window.updateProgress.setProgress({value});");
+                        await MainWindow.WebViewInstance.ExecuteScriptAsync($"window.updateProgress.setUpdating(true);window.updateProgress.setProgress({value.ToString(CultureInfo.InvariantCulture)});");
                     }
                     catch { }
                 }

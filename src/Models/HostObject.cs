@@ -107,9 +107,10 @@ namespace Ra3.IxtaTo.Client.Models
                                 Arguments = $"--fix=\"{fixedRa3_1_12Path}\""
                             };
 
-                            // Starts the tool elevated. Process.Start returns without waiting for
-                            // it, and declining the elevation prompt throws.
-                            Process.Start(startInfo);
+                            // Starts the tool elevated and waits for it to finish, so the path
+                            // is fixed before success is reported. Declining the elevation prompt
+                            // throws.
+                            Process.Start(startInfo)?.WaitForExit();
 
                             if (MessageBox.Show(
                                 "修复成功，是否继续启动游戏？",

@@ -343,15 +343,15 @@ public partial class App : Application
     {
         if (showProgressBarInCheckingStage)
         {
-            await HostObject.EnableProgreessBarAndSet(0.05f);
+            await HostObject.EnableProgressBarAndSet(0.05f);
             Thread.Sleep(100);
-            await HostObject.EnableProgreessBarAndSet(0.15f);
+            await HostObject.EnableProgressBarAndSet(0.15f);
         }
         // Check update first
         var result = await Updater.CheckUpdateKindAsync();
         if (result == Updater.UpdateKind.LiveContentUpdateOnly)
         {
-            await HostObject.EnableProgreessBarAndSet(0.3f);
+            await HostObject.EnableProgressBarAndSet(0.3f);
             await MessageBox(UseChinese ? $"检测到新的游戏数据 {Updater.VersionData?.LiveContentVersion ?? "缺失信息"}\r\n\r\n{Updater.VersionData?.ChangelogCN ?? ""}\r\n\r\n" + $"即将开始更新..." : $"Detected new live content {Updater.VersionData?.LiveContentVersion ?? "Missing info"}\r\n\r\n{Updater.VersionData?.ChangelogCN ?? ""}\r\n\r\n" + $"Starting update...", null, MessageBoxButton.OK, MessageBoxImage.Information);
 
             if (Current.MainWindow != null)
@@ -365,7 +365,7 @@ public partial class App : Application
             {
                 // Maps the updater's 0–100 onto the upper 70% of the bar: 0 → 0.3, 50 → 0.65, 100
                 // → 1.0, null → 0.3. The clamp keeps values above 100 within [0, 1].
-                await HostObject.EnableProgreessBarAndSet(Math.Clamp(0.3f + 0.7f * (s ?? 0) / 100, 0, 1));
+                await HostObject.EnableProgressBarAndSet(Math.Clamp(0.3f + 0.7f * (s ?? 0) / 100, 0, 1));
             }));
 
             // Text progress from the updater is discarded; only the percentage drives the bar.
@@ -373,12 +373,12 @@ public partial class App : Application
             try
             {
                 await Updater.UpdateLiveContentAsync(percentageProgress, messageProgress);
-                await HostObject.EnableProgreessBarAndSet(1f);
+                await HostObject.EnableProgressBarAndSet(1f);
                 await MessageBox(UseChinese ? "更新成功！" : "Update success!", null, MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch
             {
-                await HostObject.DisableProgreessBar();
+                await HostObject.DisableProgressBar();
                 if (await MessageBox(UseChinese ? "客户端更新失败，这可能是网络问题，也有可能是因为您的红色警戒3正在运行或者有其他程序占用了需要被更新的文件，请关闭后重启再试一次。" : "Update failed. This may caused by network issue or your RA3 is still running which may prevent writing updated content into original files. Please restart client to retry.", null, MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
                     // Yes reruns the whole sequence, including a fresh update-kind check; No opens
@@ -393,7 +393,7 @@ public partial class App : Application
         }
         else if (result == Updater.UpdateKind.LauncherUpdate)
         {
-            await HostObject.EnableProgreessBarAndSet(0.3f);
+            await HostObject.EnableProgressBarAndSet(0.3f);
             await MessageBox(UseChinese ? $"检测到新的客户端 {Updater.VersionData?.LauncherVersion ?? "缺失信息"}\r\n\r\n{Updater.VersionData?.ChangelogCN ?? ""}\r\n\r\n" + $"即将开始更新..." : $"Detected new client {Updater.VersionData?.LauncherVersion ?? "Missing info"}\r\n\r\n{Updater.VersionData?.ChangelogCN ?? ""}\r\n\r\n" + $"Starting update...", null, MessageBoxButton.OK, MessageBoxImage.Information);
 
             if (Current.MainWindow != null)
@@ -404,19 +404,19 @@ public partial class App : Application
             }
             var percentageProgress = new Progress<int?>(s => Task.Run(async () =>
             {
-                await HostObject.EnableProgreessBarAndSet(Math.Clamp(0.3f + 0.7f * (s ?? 0) / 100, 0, 1));
+                await HostObject.EnableProgressBarAndSet(Math.Clamp(0.3f + 0.7f * (s ?? 0) / 100, 0, 1));
             }));
             var messageProgress = new Progress<string?>(s => { });
             try
             {
                 await Updater.UpdateLauncherAsync(percentageProgress, messageProgress);
-                await HostObject.EnableProgreessBarAndSet(1f);
+                await HostObject.EnableProgressBarAndSet(1f);
                 Environment.Exit(1);
                 // Should not return
             }
             catch
             {
-                await HostObject.DisableProgreessBar();
+                await HostObject.DisableProgressBar();
                 if (await MessageBox(UseChinese ? "客户端更新失败，这可能是网络问题，也有可能是因为您拒绝提供管理员权限。请在弹出的对话框中选择'是'或者'Yes'请关闭后重启再试一次。" : "Update failed. This may caused by network issue or you refused to run installer with administrator privilege. Please click 'Yes' in next dialog.Please restart client to retry.", null, MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
                     await TryUpdateUnsafe(showProgressBarInCheckingStage);
@@ -429,11 +429,11 @@ public partial class App : Application
         }
         else if (showProgressBarInCheckingStage)
         {
-            await HostObject.EnableProgreessBarAndSet(1f);
+            await HostObject.EnableProgressBarAndSet(1f);
             Thread.Sleep(100);
         }
         // The bar is hidden on every path that reaches the end, including after the success boxes.
-        await HostObject.DisableProgreessBar();
+        await HostObject.DisableProgressBar();
     }
 
     public static async Task FixResource()
@@ -457,12 +457,12 @@ public partial class App : Application
 
     private static async Task FixResourceUnsafe()
     {
-        await HostObject.EnableProgreessBarAndSet(0.05f);
+        await HostObject.EnableProgressBarAndSet(0.05f);
         Thread.Sleep(100);
-        await HostObject.EnableProgreessBarAndSet(0.15f);
+        await HostObject.EnableProgressBarAndSet(0.15f);
         // Check update first
         var result = await Updater.CheckUpdateKindAsync();
-        await HostObject.EnableProgreessBarAndSet(0.5f);
+        await HostObject.EnableProgressBarAndSet(0.5f);
         // Pending new live content stops the repair and is left to 'Check Update'. No update and
         // a launcher update both go on to rewrite the live content.
         if (result == Updater.UpdateKind.LiveContentUpdateOnly)
@@ -481,19 +481,19 @@ public partial class App : Application
         var percentageProgress = new Progress<int?>(s => Task.Run(async () =>
         {
             // Repair starts at half the bar: 0 → 0.5, 40 → 0.7, 100 → 1.0.
-            await HostObject.EnableProgreessBarAndSet(Math.Clamp(0.5f + 0.5f * (s ?? 0) / 100, 0, 1));
+            await HostObject.EnableProgressBarAndSet(Math.Clamp(0.5f + 0.5f * (s ?? 0) / 100, 0, 1));
         }));
 
         var messageProgress = new Progress<string?>(s => { });
         try
         {
             await Updater.UpdateLiveContentAsync(percentageProgress, messageProgress);
-            await HostObject.EnableProgreessBarAndSet(1f);
+            await HostObject.EnableProgressBarAndSet(1f);
             await MessageBox(UseChinese ? "修复成功！" : "Fix success!", null, MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch
         {
-            await HostObject.DisableProgreessBar();
+            await HostObject.DisableProgressBar();
             if (await MessageBox(UseChinese ? "客户端修复失败，这可能是网络问题，也有可能是因为您的红色警戒3正在运行或者有其他程序占用了需要被更新的文件，请关闭后重启再试一次。" : "Fix failed. This may caused by network issue or your RA3 is still running which may prevent writing updated content into original files. Please restart client to retry.", null, MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
             {
                 await FixResourceUnsafe();
@@ -504,7 +504,7 @@ public partial class App : Application
             }
         }
         Thread.Sleep(100);
-        await HostObject.DisableProgreessBar();
+        await HostObject.DisableProgressBar();
     }
 
     private static void ImportResource(string contentFilePath)

@@ -42,7 +42,7 @@ namespace Ra3.IxtaTo.Client.Models
         /// Runs on the UI dispatcher because WebView2 calls must be made on the UI thread. Does
         /// nothing until the WebView is initialized, and script errors are swallowed.
         /// </summary>
-        public static async Task EnableProgreessBarAndSet(float value)
+        public static async Task EnableProgressBarAndSet(float value)
         {
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
@@ -57,7 +57,7 @@ namespace Ra3.IxtaTo.Client.Models
             });
         }
 
-        public static async Task DisableProgreessBar()
+        public static async Task DisableProgressBar()
         {
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {

@@ -198,7 +198,7 @@ namespace Ra3.IxtaTo.Client.Models
         /// Can block the caller until no other copy of this executable is running (see
         /// IsLaunchAtStartup).
         /// </summary>
-        public bool GetLaunchAtStartup() => SystemLaunchTask.IsLaunchAtStartup("RA3 IxtaTo Service");
+        public bool GetLaunchAtStartup() => SystemLaunchTask.IsLaunchAtStartup(App.StartupTaskName);
         public void SetLaunchAtStartup(bool value)
         {
             // Starts an elevated copy of the app to write the startup entry. This call does not

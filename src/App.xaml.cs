@@ -59,7 +59,7 @@ public partial class App : Application
     public static string BundledRuntimePath => Path.GetFullPath("runtimes");
     public static string OldBundledRuntimePath => Path.GetFullPath("RA3.IxtaTo.exe.Runtime");
     public static string NativeDllPath => Path.Combine(LiveContentPath, "NativeDll.dll");
-    public static string DigToolPath => Path.GetFullPath(@".\红色警戒3诊断工具.exe");
+    public static string DiagnosisToolPath => Path.GetFullPath(@".\红色警戒3诊断工具.exe");
     public static string ProgramSettingsPath => Path.GetFullPath("Settings.json");
     public static string WebViewInstallerPath => Path.GetFullPath("MicrosoftEdgeWebview2Setup.exe");
 

@@ -97,12 +97,12 @@ namespace Ra3.IxtaTo.Client.Models
 
                     if (BrowseGamePath() is string fixedRa3_1_12Path)
                     {
-                        if (new Version(FileVersionInfo.GetVersionInfo(App.DigToolPath).FileVersion ?? "1.0.0.0") >= new Version("1.3.0.1"))
+                        if (new Version(FileVersionInfo.GetVersionInfo(App.DiagnosisToolPath).FileVersion ?? "1.0.0.0") >= new Version("1.3.0.1"))
                         {
                             ProcessStartInfo startInfo = new()
                             {
                                 UseShellExecute = true,
-                                FileName = App.DigToolPath,
+                                FileName = App.DiagnosisToolPath,
                                 Verb = "runas",
                                 Arguments = $"--fix=\"{fixedRa3_1_12Path}\""
                             };
@@ -174,7 +174,7 @@ namespace Ra3.IxtaTo.Client.Models
 
         public void LaunchDiagnosis()
         {
-            Process.Start(new ProcessStartInfo { UseShellExecute = true, FileName = App.DigToolPath, Verb = "runas" });
+            Process.Start(new ProcessStartInfo { UseShellExecute = true, FileName = App.DiagnosisToolPath, Verb = "runas" });
         }
         public string GetOptions()
         {

@@ -25,19 +25,17 @@ namespace Ra3.IxtaTo.Client.Models
             // can connect again on every launch.
             while (true)
             {
-                NamedPipeServerStream server;
-
-                PipeSecurity ps = new();
+                PipeSecurity pipeSecurity = new();
                 // The world SID with ReadWrite lets a process under any account connect. The owner
                 // of the current token also gets full control.
-                ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                 var owner = WindowsIdentity.GetCurrent().Owner;
                 if (owner != null)
                 {
-                    ps.AddAccessRule(new PipeAccessRule(owner, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    pipeSecurity.AddAccessRule(new PipeAccessRule(owner, PipeAccessRights.FullControl, AccessControlType.Allow));
                 }
 
-                server = NamedPipeServerStreamAcl.Create(
+                var server = NamedPipeServerStreamAcl.Create(
                     PipeName,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
@@ -45,7 +43,7 @@ namespace Ra3.IxtaTo.Client.Models
                     PipeOptions.Asynchronous,
                     inBufferSize: 0,
                     outBufferSize: 0,
-                    ps,
+                    pipeSecurity,
                     HandleInheritability.None,
                     (PipeAccessRights)0
                 );
@@ -58,7 +56,7 @@ namespace Ra3.IxtaTo.Client.Models
 
                     // Only these five options go to the game. JsonOptions makes the names
                     // camelCase, e.g. "showHpBar".
-                    var setting_bytes = ToJsonBytes(new
+                    var settingBytes = ToJsonBytes(new
                         {
                             ShowHpBar = setting.ShowHpBar,
                             DoubleRelay = setting.DoubleRelay,
@@ -68,22 +66,18 @@ namespace Ra3.IxtaTo.Client.Models
                         });
                     // Sends a 4-byte length in machine byte order (little-endian on x86/x64), then
                     // the body. A 120-byte body goes out as 78 00 00 00 followed by the 120 bytes.
-                    await server.WriteAsync(System.BitConverter.GetBytes(setting_bytes.Length));
-                    await server.WriteAsync(setting_bytes);
+                    await server.WriteAsync(System.BitConverter.GetBytes(settingBytes.Length));
+                    await server.WriteAsync(settingBytes);
 
                     // Blocks until the client has read everything written.
                     server.WaitForPipeDrain();
                     server.Dispose();
-
-                    setting_bytes = null;
                 }
                 catch
                 {
                     // A failed wait or write drops this instance. The loop then opens a new one.
                     server.Dispose();
                 }
-
-                server = null;
             }
         }
 

@@ -546,13 +546,13 @@ public partial class App : Application
 
             switch (fileSystemInfo)
             {
-                case DirectoryInfo dic:
+                case DirectoryInfo directory:
                     ClearFolderContent(fileSystemInfo.FullName, keep);
                     // A subfolder is removed only when the recursion left it empty, so folders
                     // holding kept files survive.
-                    if (!dic.EnumerateFileSystemInfos().Any())
+                    if (!directory.EnumerateFileSystemInfos().Any())
                     {
-                        dic.Delete();
+                        directory.Delete();
                     }
                     break;
                 case FileInfo file:

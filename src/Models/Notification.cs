@@ -77,8 +77,8 @@ namespace Ra3.IxtaTo.Client.Models
         private static void CreateEvent(string eventName, System.Action callback)
         {
             EventWaitHandleSecurity securitySettings = new();
-            var ea = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow);
-            securitySettings.AddAccessRule(ea);
+            var accessRule = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow);
+            securitySettings.AddAccessRule(accessRule);
 
             EventWaitHandle eventHandle = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, eventName, out _, securitySettings);
             while (true)
